@@ -17,6 +17,7 @@ using EnvDTE;
 using EnvDTE80;
 using System.Threading;
 using System.Globalization;
+using Thread = System.Threading.Thread;
 
 namespace VSAddin
 {
