@@ -63,7 +63,7 @@ namespace VSAddin
         
         /// <summary>
         /// Static so FormControl's worker can read it through CanDisposeForm. forkdbg_on sets it
-        /// false once the tree is running, and debuggerEvents_OnEnterDesignMode sets it true when
+        /// false before the tree starts running, and debuggerEvents_OnEnterDesignMode sets it true when
         /// debugging ends.
         /// </summary>
         private static bool disposeForm; // indicates the Form can be disposed
@@ -338,12 +338,12 @@ namespace VSAddin
                             break;
                         }
  
+                        // Cleared before InitializeTreeView starts the worker loop, so the loop keeps running.
+                        disposeForm = false;
                         processListControl.InitializeTreeView(a.ProcessID, debugee_info.Debugee_psx_pid); // Initialize the PID tree and launch background worker thread.
                         processListControl.Visible = true;
                         windowToolWindow.Visible = true;
                         processListControl.Refresh();
-                        // Cleared so the worker loop started by InitializeTreeView keeps running.
-                        disposeForm = false;                              
                         break;
                     }
                 }
