@@ -212,6 +212,7 @@ public class ForkDbgTests : IDisposable
     public void DetachingTheLastProcessForAHandoffKeepsTheSession()
     {
         int root = ForkDbgSession(), child = Sleeper();
+        sleepers.Add(System.Diagnostics.Process.GetProcessById(root));
         Notify(3, root, root, 0);
         Notify(0, child, child, root);
         WaitFor(() => Node(child) != null);
@@ -227,6 +228,13 @@ public class ForkDbgTests : IDisposable
         WaitFor(() => Node(program) != null);
         Assert.Same(Node(program), OnUi(() => Tree.Nodes[0]));
         Assert.False(Debugged(launcher));
+
+        // The handoff keeps the session: no second wait for a launcher takes these notifications.
+        System.Threading.Thread.Sleep(500);
+        int child = Sleeper(), grandchild = Sleeper();
+        Notify(0, child, child, program);
+        Notify(0, grandchild, grandchild, child);
+        WaitFor(() => Node(grandchild) != null);
     }
 
     [Fact]
