@@ -35,7 +35,7 @@ namespace VSHost
         public Host()
         {
             Automation.Ui = Ui;
-            IntPtr handle = Ui.Handle;
+            IntPtr handle = Ui.Handle; // the handle that Invoke needs
             Timer watch = new Timer { Interval = 250, Enabled = true };
             watch.Tick += delegate
             {
