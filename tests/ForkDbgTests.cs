@@ -95,6 +95,24 @@ public class ForkDbgTests : IDisposable
         return program;
     }
 
+    /// <summary>Ends the process when the debugger next leaves run mode, as a process may end during a handoff.</summary>
+    private static void EndOnDetach(System.Diagnostics.Process process)
+    {
+        _dispDebuggerEvents_OnEnterDesignModeEventHandler end = null;
+        end = reason => { host.OnEnterDesignMode -= end; process.Kill(); process.WaitForExit(); };
+        OnUi(() => { host.OnEnterDesignMode += end; return 0; });
+    }
+
+    /// <summary>After a handoff whose process has ended, the next session's end still takes the tree away.</summary>
+    private static void AssertTheNextSessionEnds()
+    {
+        System.Threading.Thread.Sleep(500);
+        ForkDbgSession();
+        Run("Debug.StopDebugging");
+        Assert.Null(Tree);
+        Notify(2, 0, 0, 0);
+    }
+
     public void Dispose()
     {
         System.Threading.Thread.Sleep(300);
@@ -220,6 +238,15 @@ public class ForkDbgTests : IDisposable
     }
 
     [Fact]
+    public void AHandoffWhoseProcessHasEndedEndsWithTheSession()
+    {
+        int root = ForkDbgSession();
+        EndOnDetach(OnUi(() => host.Debugged[0].Started));
+        Notify(3, root, root, 0);
+        AssertTheNextSessionEnds();
+    }
+
+    [Fact]
     public void TheLauncherOfAPosixProgramIsSkipped()
     {
         int launcher = StartDebugging("/bin/sleep 60"), program = Sleeper();
@@ -235,6 +262,16 @@ public class ForkDbgTests : IDisposable
         Notify(0, child, child, program);
         Notify(0, grandchild, grandchild, child);
         WaitFor(() => Node(grandchild) != null);
+    }
+
+    [Fact]
+    public void APosixProgramThatEndsBeforeItsAttachEndsTheHandoff()
+    {
+        int launcher = StartDebugging("/bin/sleep 60"), program = Sleeper();
+        sleepers.Add(System.Diagnostics.Process.GetProcessById(launcher));
+        EndOnDetach(sleepers[0]);
+        Notify(0, program, program, 0);
+        AssertTheNextSessionEnds();
     }
 
     [Fact]

@@ -188,10 +188,10 @@ namespace VSAddin
                     skippposix_thread_running = false;
                 }
 
-                // Compares varIn with "on", ignoring case, which requires varIn to be non-null.
+                // Compares varIn with "on", ignoring case; a null varIn counts as no argument.
                 // Fork debugging starts only when no tree exists yet and the process is not marked
                 // as pure Windows.
-                if (String.Compare(varIn.ToString(), "on", true, CultureInfo.InvariantCulture) == 0 && 
+                if (String.Compare(Convert.ToString(varIn, CultureInfo.InvariantCulture), "on", true, CultureInfo.InvariantCulture) == 0 && 
                     processListControl.treeView1 == null
                     && !pureWinProcess)
                     {
@@ -281,7 +281,13 @@ namespace VSAddin
                                 thunkedDebugee = true;
                                 posixPID = a.ProcessID;
                             }
-                            b.Attach();
+                            try
+                            {
+                                b.Attach();
+                            }
+                            catch (Exception)
+                            {
+                            }
                             waitingToAttach = false;
                             applicationObject.ExecuteCommand("Vsaddin.Connect.ForkDbg", "on");
                             break;
@@ -330,7 +336,7 @@ namespace VSAddin
                     {
                         forkRoot_nat_pid = debugee_info.Debugee_nat_pid = a.ProcessID;      
                         debugee_info.Debugee_psx_pid = 0;
-                        Connect.NativeMethods.ConnectToPSXSS(MIXEDMODE_CONNECT, ref debugee_info);  // Request connect to POSIX subsystem.
+                        Connect.NativeMethods.ConnectToPSXSS(FORK_DBG, ref debugee_info);  // Request connect to POSIX subsystem.
                         // No POSIX PID means no connection, so nothing is shown and disposeForm
                         // keeps its value.
                         if (debugee_info.Debugee_psx_pid == 0)

@@ -247,7 +247,13 @@ namespace VSAddin
 
                                 if (local.ProcessID == info.Debugee_nat_pid)
                                 {
-                                    local.Attach();
+                                    try
+                                    {
+                                        local.Attach();
+                                    }
+                                    catch (Exception)
+                                    {
+                                    }
                                     this.InsertNodeToTree(info.Debugee_nat_ppid, info.Debugee_psx_ppid, info.Debugee_nat_pid, info.Debugee_psx_pid);
                                     break;
                                 }
@@ -258,8 +264,8 @@ namespace VSAddin
                         break;
 
                     // Attaches to the local process with the notified native PID. A failed Attach
-                    // is ignored, and waitingToAttach stays as it was, but the node is still added
-                    // to the tree.
+                    // is ignored, but the node is still added to the tree. waitingToAttach is
+                    // cleared even when the process has ended meanwhile, so a handoff always ends.
                     case NEW_ATTACH:
                         foreach (Process debugee in local_processes)
                         {
@@ -268,7 +274,6 @@ namespace VSAddin
                                 try
                                 {
                                     debugee.Attach();
-                                    Connect.SetWaitingToAttach(false);
                                 }
                                 catch (Exception)
                                 {
@@ -276,6 +281,7 @@ namespace VSAddin
                                 this.InsertNodeToTree(info.Debugee_nat_ppid, info.Debugee_psx_ppid, info.Debugee_nat_pid, info.Debugee_psx_pid);
                             }
                         }
+                        Connect.SetWaitingToAttach(false);
                         Connect.applicationObject.ExecuteCommand("Debug.Processes", "");
                         break;
                 }

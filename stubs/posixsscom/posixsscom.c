@@ -132,9 +132,10 @@ void WaitForNotification(NotifyInfo_t *info)
     sem_post(&reader);
 }
 
+/* Connects a process for fork debugging (FORK_DBG) alone; other connection types get no POSIX pid. */
 int ConnectToPSXSS(int connection_type, NotifyInfo_t *info)
 {
-    int running = info->nat_pid > 0 && (kill(info->nat_pid, 0) == 0 || errno == EPERM);
+    int running = connection_type == FORK_DBG && info->nat_pid > 0 && (kill(info->nat_pid, 0) == 0 || errno == EPERM);
     info->psx_pid = running ? info->nat_pid : 0;
     return running ? 0 : -1;
 }
