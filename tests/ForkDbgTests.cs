@@ -103,8 +103,8 @@ public class ForkDbgTests : IDisposable
         OnUi(() => { host.OnEnterDesignMode += end; return 0; });
     }
 
-    /// <summary>After a handoff whose process has ended, the next session's end still takes the tree away.</summary>
-    private static void AssertTheNextSessionEnds()
+    /// <summary>A session with fork debugging on, stopped: its end takes the tree away and wakes its loop.</summary>
+    private static void AssertASessionEnds()
     {
         System.Threading.Thread.Sleep(500);
         ForkDbgSession();
@@ -243,7 +243,7 @@ public class ForkDbgTests : IDisposable
         int root = ForkDbgSession();
         EndOnDetach(OnUi(() => host.Debugged[0].Started));
         Notify(3, root, root, 0);
-        AssertTheNextSessionEnds();
+        AssertASessionEnds();
     }
 
     [Fact]
@@ -271,7 +271,7 @@ public class ForkDbgTests : IDisposable
         sleepers.Add(System.Diagnostics.Process.GetProcessById(launcher));
         EndOnDetach(sleepers[0]);
         Notify(0, program, program, 0);
-        AssertTheNextSessionEnds();
+        AssertASessionEnds();
     }
 
     [Fact]
@@ -302,10 +302,7 @@ public class ForkDbgTests : IDisposable
     [Fact]
     public void StoppingEndsTheSessionAndTheNextOneWorks()
     {
-        ForkDbgSession();
-        Run("Debug.StopDebugging");
-        Assert.Null(Tree);
-        Notify(2, 0, 0, 0);
+        AssertASessionEnds();
 
         int root = ForkDbgSession(), child = Sleeper();
         Notify(0, child, child, root);
