@@ -91,7 +91,7 @@ namespace VSAddin
             {
                 skipposix_thread = new Thread(SkipPosixThread);
                 skipposix_thread.IsBackground = true;
-                skippposix_thread_running = true;
+                skipposix_thread_running = true;
                 skipposix_thread.Start();
             }
         }

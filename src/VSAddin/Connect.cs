@@ -77,7 +77,7 @@ namespace VSAddin
         /// <summary>
         /// Exec reads it to abort the thread, and SkipPosixThread clears it when it finishes.
         /// </summary>
-        private Boolean skippposix_thread_running;
+        private Boolean skipposix_thread_running;
 
         private Thread mixedmode_connect_thread;
 
@@ -182,10 +182,10 @@ namespace VSAddin
             {
                 // Stops the SkipPosix wait thread first, so it cannot act after this command has
                 // already run.
-                if (skippposix_thread_running) // Kill the SkipPosixThread if it is running.
+                if (skipposix_thread_running) // Kill the SkipPosixThread if it is running.
                 {
                     skipposix_thread.Abort();
-                    skippposix_thread_running = false;
+                    skipposix_thread_running = false;
                 }
 
                 // Compares varIn with "on", ignoring case; a null varIn counts as no argument.
@@ -298,7 +298,7 @@ namespace VSAddin
 
             // Cleared on every path, including when nothing matched, so Exec does not try to abort
             // a thread that has finished.
-            skippposix_thread_running = false;
+            skipposix_thread_running = false;
         }
 
         /// <summary>
