@@ -63,7 +63,7 @@ namespace VSAddin
                 processListControl.treeView1 = null;
             }
             thunkedDebugee = false;
-            posixPID = 0;
+            thunkedDebugeePID = 0;
 
             getCurrentProcThread = new Thread(GetCurrentProc);
             getCurrentProcThread.IsBackground = true;

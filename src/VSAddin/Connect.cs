@@ -59,7 +59,7 @@ namespace VSAddin
         /// Holds the ProcessID of the process whose Detach failed in SkipPosixThread, and
         /// forkdbg_on skips the debugged process with this ID.
         /// </summary>
-        private int posixPID;
+        private int thunkedDebugeePID;
         
         /// <summary>
         /// Static so FormControl's worker can read it through CanDisposeForm. forkdbg_on sets it
@@ -279,7 +279,7 @@ namespace VSAddin
                             catch (Exception)
                             {
                                 thunkedDebugee = true;
-                                posixPID = a.ProcessID;
+                                thunkedDebugeePID = a.ProcessID;
                             }
                             try
                             {
@@ -318,7 +318,7 @@ namespace VSAddin
  
         /// <summary>
         /// Accepts one debugged process, or two when a thunked debugee exists. With IDs 3000
-        /// (thunked, posixPID 3000) and 3400 it picks 3400 and sends only the native PID, with the
+        /// (thunked, thunkedDebugeePID 3000) and 3400 it picks 3400 and sends only the native PID, with the
         /// POSIX PID set to 0. The return value of ConnectToPSXSS is ignored, and success is judged
         /// by whether a POSIX PID was filled in.
         /// </summary>
@@ -332,7 +332,7 @@ namespace VSAddin
             {
                 foreach (EnvDTE.Process a in debugged_processes)
                 {
-                    if (a.ProcessID != posixPID)                                // Omit the thunked debugee.
+                    if (a.ProcessID != thunkedDebugeePID)                       // Omit the thunked debugee.
                     {
                         forkRoot_nat_pid = debugee_info.Debugee_nat_pid = a.ProcessID;      
                         debugee_info.Debugee_psx_pid = 0;
