@@ -264,26 +264,26 @@ namespace VSAddin
 
             if (debuggedprocesses.Count == 1)
             {
-                foreach (EnvDTE.Process a in debuggedprocesses)
+                foreach (EnvDTE.Process debugee in debuggedprocesses)
                 {
                     EnvDTE.Processes localprocesses =  Connect.applicationObject.Debugger.LocalProcesses;
-                    foreach (EnvDTE.Process b in localprocesses)
+                    foreach (EnvDTE.Process local in localprocesses)
                     {
-                        if(infoSP.Debugee_nat_pid == b.ProcessID)
+                        if(infoSP.Debugee_nat_pid == local.ProcessID)
                         {
                             waitingToAttach = true;
                             try
                             {
-                                a.Detach(false);
+                                debugee.Detach(false);
                             }
                             catch (Exception)
                             {
                                 thunkedDebugee = true;
-                                thunkedDebugeePID = a.ProcessID;
+                                thunkedDebugeePID = debugee.ProcessID;
                             }
                             try
                             {
-                                b.Attach();
+                                local.Attach();
                             }
                             catch (Exception)
                             {
@@ -330,11 +330,11 @@ namespace VSAddin
             if (debugged_processes.Count == 1 ||                                // Regular case.
                 (debugged_processes.Count == 2 && thunkedDebugee))              // Thunked debugee is present.
             {
-                foreach (EnvDTE.Process a in debugged_processes)
+                foreach (EnvDTE.Process debugee in debugged_processes)
                 {
-                    if (a.ProcessID != thunkedDebugeePID)                       // Omit the thunked debugee.
+                    if (debugee.ProcessID != thunkedDebugeePID)                 // Omit the thunked debugee.
                     {
-                        forkRoot_nat_pid = debugee_info.Debugee_nat_pid = a.ProcessID;      
+                        forkRoot_nat_pid = debugee_info.Debugee_nat_pid = debugee.ProcessID;      
                         debugee_info.Debugee_psx_pid = 0;
                         Connect.NativeMethods.ConnectToPSXSS(FORK_DBG, ref debugee_info);  // Request connect to POSIX subsystem.
                         // No POSIX PID means no connection, so nothing is shown and disposeForm
@@ -346,7 +346,7 @@ namespace VSAddin
  
                         // Cleared before InitializeTreeView starts the worker loop, so the loop keeps running.
                         disposeForm = false;
-                        processListControl.InitializeTreeView(a.ProcessID, debugee_info.Debugee_psx_pid); // Initialize the PID tree and launch background worker thread.
+                        processListControl.InitializeTreeView(debugee.ProcessID, debugee_info.Debugee_psx_pid); // Initialize the PID tree and launch background worker thread.
                         processListControl.Visible = true;
                         windowToolWindow.Visible = true;
                         processListControl.Refresh();
