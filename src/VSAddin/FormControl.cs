@@ -132,13 +132,11 @@ namespace VSAddin
             new_child.Text = child_psx.ToString(NumberFormatInfo.CurrentInfo) + "( native: " + child_nat.ToString(NumberFormatInfo.CurrentInfo) + ") [ " + Connect.getProcName(child_nat) + " ]";
             
             TreeNode[] parent_nodes;
-            TreeNode parent;
 
 
             parent_nodes = treeView1.Nodes.Find(parent_nat.ToString(NumberFormatInfo.CurrentInfo), true);
-            foreach (TreeNode node in parent_nodes)
+            foreach (TreeNode parent in parent_nodes)
             {
-                parent = node;
                 parent.Nodes.Add(new_child);
                 break;
             }
@@ -156,12 +154,10 @@ namespace VSAddin
         public void DeleteChild(int parent_nat, int parent_psx, int child_nat, int child_psx)
         {
             TreeNode[] child_nodes;
-            TreeNode child;
 
             child_nodes = treeView1.Nodes.Find(child_nat.ToString(NumberFormatInfo.CurrentInfo), true);
-            foreach (TreeNode node in child_nodes)
+            foreach (TreeNode child in child_nodes)
             {
-                child = node;
                 if (child.Nodes.Count == 0)
                 {
                     if (child.Parent == null)
